@@ -248,6 +248,7 @@ namespace XMPP
                     currentReconnectTimer.AutoReset = false;
                     currentReconnectTimer.Enabled = true;
                     currentReconnectTimer.Start();
+                    OnReConnecting();
                 }
                 
                 // Each retry waits 0.5 s before reopening. The terminal check is repeated inside
@@ -505,6 +506,38 @@ namespace XMPP
             }
             catch(Exception ex){
                 if (debug) Debug.LogError("connectCallbackUI:" + ex);
+            }
+        }
+
+        void OnReConnecting()
+        {
+            try{
+                if(this.reConnectingCallback != null){
+                    if (IsMainThread) {
+                        reConnectingCallback(this);
+                    }
+                    else if (uiContext != null) {
+                        uiContext.Send(new SendOrPostCallback(reConnectingCallbackUI), null);
+                    }
+                    else{
+                        this.reConnectingCallback(this);
+                    }
+                }
+            }
+            catch(Exception ex){
+                if (debug) Debug.LogError("reConnectingCallback:" + ex);
+            }
+        }
+
+        void reConnectingCallbackUI(object obj)
+        {
+            try{
+                if(this.reConnectingCallback != null){
+                    this.reConnectingCallback(this);
+                }
+            }
+            catch(Exception ex){
+                if (debug) Debug.LogError("reConnectingCallbackUI:" + ex);
             }
         }
 
