@@ -14,6 +14,9 @@ namespace XMPP.Tests
                 string othername = Peer.NewName("other");
                 XMPPRoom aliceRoom = alice.Join(roomname);
                 alice.Join(othername);
+                // The server handles alice's stanzas in order: once bob has this, she is in both rooms.
+                alice.client.sendMessage("bob", "joined");
+                bob.Expect("Chat from alice: joined");
                 XMPPRoom bobRoom = bob.Join(roomname);
                 XMPPRoom otherRoom = bob.Join(othername);
                 otherRoom.sendMessage("elsewhere");
