@@ -160,6 +160,7 @@ namespace XMPP
             set
             {
                 pdebug = value;
+                mConn.debug = value;
             }
         }
 
@@ -548,20 +549,24 @@ namespace XMPP
 
         /// <summary>
         /// After a registration succeeds, the client reconnects with RegisterAccount turned off, so
-        /// the next attempt is a plain login with the new account.
+        /// the next attempt is a plain login with the new account. OnClose is detached for that
+        /// close, as it is a step of the login and not a drop to retry.
         /// </summary>
         void OnRegistered(object sender)
         {
             currentDisConnType = DisConnType.None;
+            mConn.OnClose -= new ObjectHandler(OnClose);
             mConn.Close();
+            mConn.OnClose += new ObjectHandler(OnClose);
             mConn.RegisterAccount = false;
             mConn.Open();
         }
 
         /// <summary>
         /// A failed login is taken to mean the account does not exist yet: the client reopens with
-        /// registration turned on. Once registration itself has failed, the check stops this from
-        /// looping between login and registration.
+        /// registration turned on, with OnClose detached for that close as in OnRegistered. Once
+        /// registration itself has failed, the check stops this from looping between login and
+        /// registration.
         /// </summary>
         void OnAuthError(object sender, XMPP.Xml.Dom.Element ex)
         {
@@ -576,7 +581,9 @@ namespace XMPP
             if (currentDisConnType != DisConnType.RegisterError)
             {
                 currentDisConnType = DisConnType.AuthError;
+                mConn.OnClose -= new ObjectHandler(OnClose);
                 mConn.Close();
+                mConn.OnClose += new ObjectHandler(OnClose);
                 mConn.RegisterAccount = true;
                 mConn.Open();
             }

@@ -9,6 +9,8 @@ namespace XMPP.Tests
         {
             using (Peer peer = new Peer(Peer.NewName("new")))
             {
+                // The closes that the failed login and the registration make are not drops.
+                peer.client.reConnectingCallback = c => peer.events.Add("reconnecting");
                 peer.Connected();
                 Assert.Equal(XMPPClient.ConnectType.Connected, peer.client.connectType);
                 peer.client.disConnect();

@@ -41,9 +41,7 @@ namespace XMPP.Tests
         }
 
         /// <summary>
-        /// A new account, made by a first login. A first login registers through a failed one, and
-        /// the retries that this schedules run for another 0.5 s: tests that drop the connection at
-        /// once log in to an account made here instead.
+        /// A new account, made by a first login.
         /// </summary>
         public static string NewAccount(string prefix)
         {
