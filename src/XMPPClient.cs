@@ -185,7 +185,7 @@ namespace XMPP
         public XMPPClient(Config config)
         {
             this.config = config;
-            XmppClientConnection mConn = new XmppClientConnection();
+            mConn = new XmppClientConnection();
             mConn.Resource = config.resource;
             mConn.Username = config.username;
             mConn.Server = config.host;
@@ -206,7 +206,6 @@ namespace XMPP
             mConn.OnStreamError += new XmppElementHandler(OnStreamError);
             mConn.OnRegisterError += new XmppElementHandler(OnRegisterError);
             mConn.debug = debug;
-            this.mConn = mConn;
         }
 
         void OnLogin(object sender)
