@@ -91,7 +91,7 @@ namespace XMPP.Tests
         public void CutWithoutAutoReconnectDisconnectsAtOnce()
         {
             using (Relay relay = new Relay())
-            using (Peer peer = new Peer(Peer.NewAccount("noretry"), relay.Port).Connected())
+            using (Peer peer = new Peer(Peer.NewName("noretry"), relay.Port).Connected())
             {
                 peer.client.autoReconnect = false;
                 relay.Cut();
